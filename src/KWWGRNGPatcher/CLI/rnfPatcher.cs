@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.CommandLineUtils;
+using McMaster.Extensions.CommandLineUtils;
 
 namespace RNGPatcher
 {
@@ -19,6 +19,7 @@ namespace RNGPatcher
     {
         private static readonly string LogPath = Path.Combine(AppContext.BaseDirectory, "RNGPatcher.log");
         private const string LogFile = "RNGPatcher.log";
+        private static string AppTitle;
 
         [GeneratedRegex(@"^\s*\/\/")]
         private static partial Regex RegexStartsWithComment();
@@ -28,7 +29,7 @@ namespace RNGPatcher
         public RNGPatcher()
         {
             var appName = Assembly.GetEntryAssembly()?.GetName().Name;
-            Console.Title = !string.IsNullOrWhiteSpace(appName) ? appName : "RNGPatcher";
+            Console.Title = AppTitle = !string.IsNullOrWhiteSpace(appName) ? appName : "RNGPatcher";
         }
 
 
@@ -43,7 +44,7 @@ namespace RNGPatcher
         }
 
         private static void WriteToLog(string message, bool writeLog) {
-            var fullMessage = $"[{Console.Title}]: {message}";
+            var fullMessage = $"[{AppTitle}]: {message}";
 
             if (!writeLog) return;
             using var log = File.AppendText(LogPath);
@@ -56,8 +57,8 @@ namespace RNGPatcher
         {
             var cli = new CommandLineApplication(throwOnUnexpectedArg: true)
             {
-                Name = Console.Title,
-                Description = $"{Console.Title} is a simple command line utility for patching values World of Tanks configs."
+                Name = AppTitle,
+                Description = $"{AppTitle} is a simple command line utility for patching values World of Tanks configs."
             };
 
             cli.OnExecute(() =>
