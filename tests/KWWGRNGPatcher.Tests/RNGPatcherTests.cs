@@ -40,6 +40,28 @@ namespace KWWGRNGPatcher.Tests
         }
 
         [Fact]
+        public void NoArgumentsAndHelp_PrintToTheConsole()
+        {
+            var console = Console.Out;
+            try
+            {
+                var output = new StringWriter();
+                Console.SetOut(output);
+                Assert.Equal(0, Run());
+                Assert.Contains("Specify --help for a list of available options and commands.", output.ToString());
+
+                output.GetStringBuilder().Clear();
+                Assert.Equal(0, Run("--help"));
+                Assert.Contains("is a simple command line utility for patching values World of Tanks configs.", output.ToString());
+                Assert.Contains("Patch", output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
         public void Patch_SetsValueAndKeepsEveryOtherLine()
         {
             var file = WriteConfig(new UTF8Encoding(false));

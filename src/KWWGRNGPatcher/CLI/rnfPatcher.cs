@@ -61,6 +61,8 @@ namespace RNGPatcher
                 Description = $"{AppTitle} is a simple command line utility for patching values World of Tanks configs."
             };
 
+            cli.HelpOption("-?|-h|--help");
+
             cli.OnExecute(() =>
             {
                 WriteToLog($"No options specified.", false);
