@@ -93,6 +93,9 @@ namespace KWWGRNGPatcher.Tests
             Assert.Equal(0, Run("patch", "-f", file, "-t", "def,enemySpottedMarker,enabled", "-v", "true"));
             Assert.Equal(Config, File.ReadAllText(file));
             Assert.Contains("No need to update the value of 'enabled'", File.ReadAllText(LogPath));
+
+            Assert.Equal(0, Run("patch", "-f", file, "-t", "def,enemySpottedMarker,alpha", "-v", "10"));
+            Assert.Equal(Config.Replace("\"alpha\": 100,", "\"alpha\": 10,"), File.ReadAllText(file));
         }
 
         [Theory]

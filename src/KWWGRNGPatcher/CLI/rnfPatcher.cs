@@ -169,7 +169,7 @@ namespace RNGPatcher
                                 bool isTargetValuePair = !LineStartsWithKey(modified, targetKey) && LineContainsKey(modified, targetKey, targetValueIsArray);
                                 if (isTargetKey || isTargetValuePair)
                                 {
-                                    bool hasTargetValue = Regex.IsMatch(modified, "\"(?i)" + targetKey + @"(?-i)""\s*:\s*" + Regex.Escape(targetValue));
+                                    bool hasTargetValue = Regex.IsMatch(modified, "\"(?i)" + targetKey + @"(?-i)""\s*:\s*" + Regex.Escape(targetValue) + @"(?![\w.])");
                                     if (hasTargetValue)
                                     {
                                         WriteToLog($"{command.Name}: No need to update the value of '{targetKey}'", true);
