@@ -20,7 +20,7 @@ namespace KWWGRNGPatcher.Tests
                   "sizes": [1, 2],
                   "name": "abc",
                 },
-                "other": { "enabled": false, "name": "x" }
+                "other":{ "enabled": false, "name": "x" }
               },
             }
 
@@ -118,6 +118,7 @@ namespace KWWGRNGPatcher.Tests
         [InlineData(new[] { "patch", "-f", "FILE", "-t", "", "-v", "false" }, "Target path is not defined.")]
         [InlineData(new[] { "patch", "-f", "FILE", "-t", "def,enemySpottedMarker,enabled" }, "Target value is not defined.")]
         [InlineData(new[] { "patch", "-f", "FILE", "--bogus" }, "--bogus")]
+        [InlineData(new[] { "patch", "-f", "FILE", "-t", "def,nothere,enabled", "-v", "false" }, "Target path 'def,nothere,enabled' was not found.")]
         public void Patch_FailsWithTheReasonInTheLog(string[] args, string reason)
         {
             var file = WriteConfig(new UTF8Encoding(false));

@@ -152,7 +152,7 @@ namespace RNGPatcher
                             var currentPath = targetPaths[index];
 
                             // Checks if any key in line matches current path target
-                            bool matchesCurrentPath = Regex.IsMatch(modified, "\"(?i)" + currentPath + @"(?-i)""\s*:\s.*,?");
+                            bool matchesCurrentPath = Regex.IsMatch(modified, "\"(?i)" + currentPath + @"(?-i)""\s*:\s*.*,?");
 
                             if (matchesCurrentPath)
                             {
@@ -196,6 +196,10 @@ namespace RNGPatcher
                         if (anyPatched)
                         {
                             File.WriteAllLines(filePath, output, fileEncoding);
+                        }
+                        else
+                        {
+                            throw new Exception($"Target path '{targetPath}' was not found.");
                         }
                     }
                     catch (Exception ex)
