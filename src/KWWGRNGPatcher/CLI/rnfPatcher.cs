@@ -17,7 +17,7 @@ namespace RNGPatcher
 
     public partial class RNGPatcher
     {
-        private static readonly string LogPath = Path.Combine(AppContext.BaseDirectory, "RNGPatcher.log");
+        private static readonly string LogPath = Path.Combine(AppContext.BaseDirectory, LogFile);
         private const string LogFile = "RNGPatcher.log";
         private static string AppTitle;
 
